@@ -659,6 +659,7 @@ namespace DLLsSampleCSharp
 
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
+            this.ReleaseDevices(sender, e);
         }
 
         private void cmbSensors_TextChanged(object sender, EventArgs e)
