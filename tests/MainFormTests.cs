@@ -62,19 +62,19 @@ namespace DLLsSampleCSharp.Tests
             File.Delete(this.finger);
         }
 
-        private T Find<T>(Control parent, string name) where T : Control
+        private static T Find<T>(Control parent, string name) where T : Control
         {
             return (T)parent.Controls.Find(name, true)[0];
         }
 
         private string Text(string name)
         {
-            return this.Find<Control>(this.form, name).Text;
+            return Find<Control>(this.form, name).Text;
         }
 
         private void Click(string name)
         {
-            this.Find<Button>(this.form, name).PerformClick();
+            Find<Button>(this.form, name).PerformClick();
         }
 
         private static void PumpUntil(Func<bool> done)
@@ -102,15 +102,15 @@ namespace DLLsSampleCSharp.Tests
 
         private static void Choose(frmlaydulieunhanvien picker, string code)
         {
-            DataGridView grid = (DataGridView)picker.Controls.Find("dgvNhanVien", true)[0];
+            DataGridView grid = Find<DataGridView>(picker, "dgvNhanVien");
             grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells["MA_NV"].Value.ToString() == code).Cells[0];
-            ((Button)picker.Controls.Find("btnChon", true)[0]).PerformClick();
+            Find<Button>(picker, "btnChon").PerformClick();
         }
 
         [Test]
         public void Job1_StartListsSensorsAndFillsTheFirstOnesEmployee()
         {
-            ComboBox sensors = this.Find<ComboBox>(this.form, "cmbSensors");
+            ComboBox sensors = Find<ComboBox>(this.form, "cmbSensors");
             CollectionAssert.AreEqual(new[] { "S1", "S2" }, sensors.Items);
             Assert.AreEqual(0, sensors.SelectedIndex);
             Assert.AreEqual("Nguyễn Văn An", Text("txtlastname_vein"));
@@ -120,10 +120,10 @@ namespace DLLsSampleCSharp.Tests
         [Test]
         public void Job2_LookUpFillsAKnownCodeAndEmptiesAnUnknownOne()
         {
-            this.Find<ComboBox>(this.form, "cmbSensors").Text = "NV02";
+            Find<ComboBox>(this.form, "cmbSensors").Text = "NV02";
             Assert.AreEqual("Trần Thị Bình", Text("txtlastname_vein"));
             Assert.AreEqual("1002", Text("txtUserID_Veins"));
-            this.Find<ComboBox>(this.form, "cmbSensors").Text = "NV99";
+            Find<ComboBox>(this.form, "cmbSensors").Text = "NV99";
             Assert.AreEqual("", Text("txtlastname_vein"));
             Assert.AreEqual("", Text("txtUserID_Veins"));
         }
@@ -135,7 +135,7 @@ namespace DLLsSampleCSharp.Tests
             File.WriteAllBytes(this.finger, FingerImage(1));
             PumpUntil(() => Text("label5") != "");
             Assert.AreEqual("Chưa tìm thấy!", Text("label5"));
-            Assert.IsNotNull(this.Find<PictureBox>(this.form, "picDisplay").Image);
+            Assert.IsNotNull(Find<PictureBox>(this.form, "picDisplay").Image);
             uint context = (uint)typeof(MainForm).GetField("idiContext", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.form);
             byte[] known = FingerImage(2);
             IdiWrapper.RegisterTemplate(context, new FingerprintInfo { Tag = 1002, FingerData = SHA256.Create().ComputeHash(known) });
@@ -148,7 +148,7 @@ namespace DLLsSampleCSharp.Tests
         [Test]
         public void Job3_IdentifyOnASensorNotConnectedLogsTheError()
         {
-            this.Find<ComboBox>(this.form, "cmbSensors").Text = "S9";
+            Find<ComboBox>(this.form, "cmbSensors").Text = "S9";
             Click("btnEnroll_vein");
             StringAssert.Contains("IdiSetPreviewFinger Result = Sai thông số", Text("LogTextBox"));
         }
@@ -194,7 +194,7 @@ namespace DLLsSampleCSharp.Tests
             frmlaydulieunhanvien picker = new frmlaydulieunhanvien();
             picker.GetData = code => chosen = code;
             picker.Show();
-            DataGridView grid = (DataGridView)picker.Controls.Find("dgvNhanVien", true)[0];
+            DataGridView grid = Find<DataGridView>(picker, "dgvNhanVien");
             CollectionAssert.AreEqual(new[] { "1001|Nguyễn Văn An", "1002|Trần Thị Bình" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + "|" + r.Cells[1].Value));
             Choose(picker, "1002");
             Assert.AreEqual("1002", chosen);
