@@ -395,42 +395,46 @@ namespace DLLsSampleCSharp
                         }
                         else if (templateSize > 0)
                         {
+                            bool chosen = false;
                             try
                             {
                                 frmlaydulieunhanvien aa = new frmlaydulieunhanvien();
                                 aa.GetData = new frmlaydulieunhanvien.GetString(this.GetMonAn);
-                                aa.ShowDialog();
+                                chosen = aa.ShowDialog() == DialogResult.OK;
                             }
                             catch (Exception exc)
                             {
                                 MessageBox.Show(exc.Message, "Lỗi");
                             }
-                            DataSet dataset = new DataSet();
-                            SqlDataAdapter da = new SqlDataAdapter();
-                            SqlCommandBuilder cbd = new SqlCommandBuilder(da);
-                            da.SelectCommand = new SqlCommand(".gwfwgo5q092r8K7061!ahabGDrp!;3", this.connect);
-                            da.Fill(dataset);
-                            DataRow dataRow = dataset.Tables[0].NewRow();
-                            string str2 = "";
-                            byte[] fingerData = new byte[templateSize];
-                            for (int i = 0; i < templateSize; i++)
+                            if (chosen)
                             {
-                                fingerData[i] = array[i];
-                                str2 = str2 + fingerData[i].ToString("X02");
+                                DataSet dataset = new DataSet();
+                                SqlDataAdapter da = new SqlDataAdapter();
+                                SqlCommandBuilder cbd = new SqlCommandBuilder(da);
+                                da.SelectCommand = new SqlCommand(".gwfwgo5q092r8K7061!ahabGDrp!;3", this.connect);
+                                da.Fill(dataset);
+                                DataRow dataRow = dataset.Tables[0].NewRow();
+                                string str2 = "";
+                                byte[] fingerData = new byte[templateSize];
+                                for (int i = 0; i < templateSize; i++)
+                                {
+                                    fingerData[i] = array[i];
+                                    str2 = str2 + fingerData[i].ToString("X02");
+                                }
+                                this.FillFingerRow(this.input_id, fingerIndex, qualityScore, fingerData, dataRow);
+                                dataset.Tables[0].Rows.Add(dataRow);
+                                da.Update(dataset);
+                                FingerprintInfo info = new FingerprintInfo();
+                                info.Tag = this.input_id;
+                                info.FingerIndex = fingerIndex;
+                                info.IndexingValue = qualityScore;
+                                info.FingerData = fingerData;
+                                idiResult = IdiWrapper.RegisterTemplate(this.idiContext, info);
+                                this.Log("ID = " + info.Tag.ToString());
+                                this.Log("QualityScore = " + info.IndexingValue.ToString());
+                                this.Log("FingerCount = " + templateSize.ToString());
+                                this.Log("Finger Data = " + str2);
                             }
-                            this.FillFingerRow(this.input_id, fingerIndex, qualityScore, fingerData, dataRow);
-                            dataset.Tables[0].Rows.Add(dataRow);
-                            da.Update(dataset);
-                            FingerprintInfo info = new FingerprintInfo();
-                            info.Tag = this.input_id;
-                            info.FingerIndex = fingerIndex;
-                            info.IndexingValue = qualityScore;
-                            info.FingerData = fingerData;
-                            idiResult = IdiWrapper.RegisterTemplate(this.idiContext, info);
-                            this.Log("ID = " + info.Tag.ToString());
-                            this.Log("QualityScore = " + info.IndexingValue.ToString());
-                            this.Log("FingerCount = " + templateSize.ToString());
-                            this.Log("Finger Data = " + str2);
                         }
                     }
                 }
@@ -450,6 +454,10 @@ namespace DLLsSampleCSharp
 
         private void btnIdentify_Click(object sender, EventArgs e)
         {
+            if (this.idiContext == 0)
+            {
+                this.Log("IdiInit Result = " + IdiWrapper.IdiInit(ref this.idiContext).ToString());
+            }
             IdiWrapper.DeleteAllTemplates(this.idiContext);
             DataSet dataset = new DataSet();
             SqlDataAdapter da = new SqlDataAdapter();
@@ -644,6 +652,10 @@ namespace DLLsSampleCSharp
                 if (data.Rows.Count > 0)
                 {
                     this.label5.Text = "Nhân viên: " + data.Rows[0][0].ToString();
+                }
+                else
+                {
+                    this.label5.Text = "Chưa tìm thấy!";
                 }
             }
         }

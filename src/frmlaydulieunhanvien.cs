@@ -68,6 +68,7 @@ namespace CSharp
             if (this.dgvNhanVien.CurrentRow != null)
             {
                 this.GetData(this.dgvNhanVien.CurrentRow.Cells["MA_NV"].Value.ToString());
+                this.DialogResult = DialogResult.OK;
                 this.Close();
             }
         }

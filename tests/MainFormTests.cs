@@ -160,10 +160,9 @@ namespace DLLsSampleCSharp.Tests
             StringAssert.Contains("FpeWrapper.IDWFPBeginEnrollment Result = IDWORK_FP_RESULT_FAIL", Text("LogTextBox"));
         }
 
-        [Test]
-        public void Job4_EnrollPicksTheEmployeeThenTheHiddenSaveFails()
+        // Once Enroll's picker is open, does this to it.
+        private static void OnPicker(Action<frmlaydulieunhanvien> action)
         {
-            File.WriteAllBytes(this.finger, FingerImage(3));
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
@@ -171,20 +170,39 @@ namespace DLLsSampleCSharp.Tests
                 if (picker != null && picker.Visible)
                 {
                     timer.Stop();
-                    Choose(picker, "1002");
+                    action(picker);
                 }
             };
             timer.Start();
+        }
+
+        [Test]
+        public void Job4_EnrollPicksTheEmployeeThenTheHiddenSaveFails()
+        {
+            File.WriteAllBytes(this.finger, FingerImage(3));
+            OnPicker(picker => Choose(picker, "1002"));
             Assert.Throws<SqlException>(() => Click("btnDocMa"));
             Assert.AreEqual(1002, this.form.input_id);
             Assert.AreEqual(0u, typeof(MainForm).GetField("fpDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.form));
         }
 
         [Test]
-        public void Job5_LoadTemplatesEndsInTheServersError()
+        public void Job4_EnrollCancelledInThePickerSavesNothingAndIdentifiesAgain()
+        {
+            Click("btnEnroll_vein");
+            File.WriteAllBytes(this.finger, FingerImage(3));
+            OnPicker(picker => picker.Close());
+            Click("btnDocMa");
+            StringAssert.DoesNotContain("ID = ", Text("LogTextBox"));
+            StringAssert.EndsWith("IdiWrapperX.StartIdentify Result = OK\r\n", Text("LogTextBox"));
+        }
+
+        [Test]
+        public void Job5_LoadTemplatesBeforeIdentifyingOpensAContextThenEndsInTheServersError()
         {
             SqlException error = Assert.Throws<SqlException>(() => Click("btnIdentify"));
             StringAssert.Contains("syntax error", error.Message);
+            StringAssert.Contains("IdiInit Result = IDWIDI_RESULT_OK", Text("LogTextBox"));
         }
 
         [Test]
