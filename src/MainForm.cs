@@ -320,28 +320,28 @@ namespace DLLsSampleCSharp
 
         private void btnEnroll_vein_Click(object sender, EventArgs e)
         {
-            IdiResultTypes QXj8TVII75FW3XDmy6;
+            IdiResultTypes idiResult;
             if (this.idiContext == 0)
             {
-                QXj8TVII75FW3XDmy6 = IdiWrapper.IdiInit(ref this.idiContext);
-                this.Log("IdiInit Result = " + QXj8TVII75FW3XDmy6.ToString());
+                idiResult = IdiWrapper.IdiInit(ref this.idiContext);
+                this.Log("IdiInit Result = " + idiResult.ToString());
             }
             if (this.idiContext != 0)
             {
-                QXj8TVII75FW3XDmy6 = IdiWrapper.SetPreviewFinger(this.idiContext, SensorTypes.IDWORK_IDI_SENSORTYPE_VT, this.cmbSensors.Text, this.txtlastname_vein.Text, this.txtUserID_Veins.Text);
-                if (QXj8TVII75FW3XDmy6 != IdiResultTypes.IDWIDI_RESULT_OK)
+                idiResult = IdiWrapper.SetPreviewFinger(this.idiContext, SensorTypes.IDWORK_IDI_SENSORTYPE_VT, this.cmbSensors.Text, this.txtlastname_vein.Text, this.txtUserID_Veins.Text);
+                if (idiResult != IdiResultTypes.IDWIDI_RESULT_OK)
                 {
-                    this.Log("IdiSetPreviewFinger Result = " + this.strGetIdiResultString(QXj8TVII75FW3XDmy6));
+                    this.Log("IdiSetPreviewFinger Result = " + this.strGetIdiResultString(idiResult));
                 }
                 else
                 {
                     this.Log("========================================");
                     IdiWrapper.SetIdiEventHandler(new IdiWrapper.IdentReceiveDataEventHandler(this.optr_IdiReceiveData));
-                    this.Log("IdiSetEventHandler Result = " + this.strGetIdiResultString(QXj8TVII75FW3XDmy6));
+                    this.Log("IdiSetEventHandler Result = " + this.strGetIdiResultString(idiResult));
                     IdiWrapper.SetIdiCaptureEventHandler(new IdiWrapper.ImageCaptureEventHandler(this.optr_IdiReceiveImage));
-                    this.Log("IdiSetCaptureEventHandler Result = " + this.strGetIdiResultString(QXj8TVII75FW3XDmy6));
-                    QXj8TVII75FW3XDmy6 = IdiWrapper.StartIdentify(this.idiContext, this.cmbSensors.Text);
-                    this.Log("IdiWrapperX.StartIdentify Result = " + this.strGetIdiResultString(QXj8TVII75FW3XDmy6));
+                    this.Log("IdiSetCaptureEventHandler Result = " + this.strGetIdiResultString(idiResult));
+                    idiResult = IdiWrapper.StartIdentify(this.idiContext, this.cmbSensors.Text);
+                    this.Log("IdiWrapperX.StartIdentify Result = " + this.strGetIdiResultString(idiResult));
                     this.btnEnroll_vein.Enabled = false;
                     this.btnIdentify.Enabled = false;
                     this.Log("========================================");
