@@ -510,7 +510,6 @@ namespace DLLsSampleCSharp
         private void GetFingerInfoFromDataRow(DataRow row, FingerprintInfo FingerData)
         {
             FingerData.Tag = Convert.ToInt32(row["vt_id_sensor"]);
-            object obj2 = row["vt_value"];
             try
             {
                 FingerData.FingerIndex = Convert.ToInt32(row["vt_index"]);
@@ -527,7 +526,7 @@ namespace DLLsSampleCSharp
             {
                 FingerData.IndexingValue = 0;
             }
-            FingerData.FingerData = (byte[])obj2;
+            FingerData.FingerData = (byte[])row["vt_value"];
         }
 
         private string strGetIdiResultString(IdiResultTypes ResultValue)
@@ -616,9 +615,7 @@ namespace DLLsSampleCSharp
 
         private string strGetIslResultString(IslResultTypes ResultValue)
         {
-            string str = "";
-            IslResultTypes islResultTypes = ResultValue;
-            switch (islResultTypes)
+            switch (ResultValue)
             {
                 case IslResultTypes.IDWISL_RESULT_INVALID_PARAM_VALUES:
                     return "Sai thông số";
@@ -626,7 +623,7 @@ namespace DLLsSampleCSharp
                 case IslResultTypes.IDWISL_RESULT_VALUE_OUT_OF_RANGE:
                     return "Giá trị vượt quá phạm vi";
             }
-            if (islResultTypes != IslResultTypes.IDWISL_RESULT_OK)
+            if (ResultValue != IslResultTypes.IDWISL_RESULT_OK)
             {
                 return "Lỗi không rõ";
             }
@@ -635,8 +632,7 @@ namespace DLLsSampleCSharp
 
         private void Log(string a_strLog)
         {
-            TextBox box = this.LogTextBox;
-            box.Text = string.Concat(box.Text, a_strLog, "\r\n");
+            this.LogTextBox.Text += a_strLog + "\r\n";
             this.LogTextBox.Focus();
             this.LogTextBox.SelectionStart = this.LogTextBox.Text.Length;
             this.LogTextBox.SelectionLength = 0;
