@@ -12,18 +12,18 @@ namespace DLLsSampleCSharp
 
     public class MainForm : Form
     {
-        private Button btnEnroll_vein;
+        private Button btnIdentify;
         private Label label1;
         private TextBox txtUserID_Veins;
         private GroupBox groupBox1;
         private GroupBox groupBoxInfo;
         private Label label2;
         private TextBox txtlastname_vein;
-        private Button btnIdentify;
+        private Button btnLoadTemplates;
         internal TextBox LogTextBox;
         private PictureBox picDisplay;
         private Label label3;
-        private Button btnDocMa;
+        private Button btnEnroll;
         private ComboBox cmbSensors;
         private IContainer components = null;
         private SqlConnection connect;
@@ -56,11 +56,11 @@ namespace DLLsSampleCSharp
         {
             ComponentResourceManager resources = new ComponentResourceManager(typeof(MainForm));
             this.cmbSensors = new ComboBox();
-            this.btnDocMa = new Button();
+            this.btnEnroll = new Button();
             this.label3 = new Label();
             this.picDisplay = new PictureBox();
             this.LogTextBox = new TextBox();
-            this.btnIdentify = new Button();
+            this.btnLoadTemplates = new Button();
             this.txtlastname_vein = new TextBox();
             this.label2 = new Label();
             this.groupBoxInfo = new GroupBox();
@@ -68,7 +68,7 @@ namespace DLLsSampleCSharp
             this.txtIdentificationResult = new TextBox();
             this.txtUserID_Veins = new TextBox();
             this.label1 = new Label();
-            this.btnEnroll_vein = new Button();
+            this.btnIdentify = new Button();
             this.label5 = new Label();
             ((ISupportInitialize)(this.picDisplay)).BeginInit();
             this.groupBoxInfo.SuspendLayout();
@@ -83,15 +83,15 @@ namespace DLLsSampleCSharp
             this.cmbSensors.TabIndex = 1;
             this.cmbSensors.TextChanged += new EventHandler(this.cmbSensors_TextChanged);
             // 
-            // btnDocMa
+            // btnEnroll
             // 
-            this.btnDocMa.FlatStyle = FlatStyle.System;
-            this.btnDocMa.Location = new Point(128, 192);
-            this.btnDocMa.Name = "btnDocMa";
-            this.btnDocMa.Size = new Size(112, 32);
-            this.btnDocMa.TabIndex = 9;
-            this.btnDocMa.Text = "Enroll";
-            this.btnDocMa.Click += new EventHandler(this.btnDocMa_Click);
+            this.btnEnroll.FlatStyle = FlatStyle.System;
+            this.btnEnroll.Location = new Point(128, 192);
+            this.btnEnroll.Name = "btnEnroll";
+            this.btnEnroll.Size = new Size(112, 32);
+            this.btnEnroll.TabIndex = 9;
+            this.btnEnroll.Text = "Enroll";
+            this.btnEnroll.Click += new EventHandler(this.btnEnroll_Click);
             // 
             // label3
             // 
@@ -125,16 +125,16 @@ namespace DLLsSampleCSharp
             this.LogTextBox.Size = new Size(570, 161);
             this.LogTextBox.TabIndex = 0;
             // 
-            // btnIdentify
+            // btnLoadTemplates
             // 
-            this.btnIdentify.Enabled = true;
-            this.btnIdentify.FlatStyle = FlatStyle.System;
-            this.btnIdentify.Location = new Point(248, 192);
-            this.btnIdentify.Name = "btnIdentify";
-            this.btnIdentify.Size = new Size(112, 32);
-            this.btnIdentify.TabIndex = 10;
-            this.btnIdentify.Text = "Load templates";
-            this.btnIdentify.Click += new EventHandler(this.btnIdentify_Click);
+            this.btnLoadTemplates.Enabled = true;
+            this.btnLoadTemplates.FlatStyle = FlatStyle.System;
+            this.btnLoadTemplates.Location = new Point(248, 192);
+            this.btnLoadTemplates.Name = "btnLoadTemplates";
+            this.btnLoadTemplates.Size = new Size(112, 32);
+            this.btnLoadTemplates.TabIndex = 10;
+            this.btnLoadTemplates.Text = "Load templates";
+            this.btnLoadTemplates.Click += new EventHandler(this.btnLoadTemplates_Click);
             // 
             // txtlastname_vein
             // 
@@ -207,15 +207,15 @@ namespace DLLsSampleCSharp
             this.label1.TabIndex = 4;
             this.label1.Text = "User ID:";
             // 
-            // btnEnroll_vein
+            // btnIdentify
             // 
-            this.btnEnroll_vein.FlatStyle = FlatStyle.System;
-            this.btnEnroll_vein.Location = new Point(8, 192);
-            this.btnEnroll_vein.Name = "btnEnroll_vein";
-            this.btnEnroll_vein.Size = new Size(112, 32);
-            this.btnEnroll_vein.TabIndex = 8;
-            this.btnEnroll_vein.Text = "Identify";
-            this.btnEnroll_vein.Click += new EventHandler(this.btnEnroll_vein_Click);
+            this.btnIdentify.FlatStyle = FlatStyle.System;
+            this.btnIdentify.Location = new Point(8, 192);
+            this.btnIdentify.Name = "btnIdentify";
+            this.btnIdentify.Size = new Size(112, 32);
+            this.btnIdentify.TabIndex = 8;
+            this.btnIdentify.Text = "Identify";
+            this.btnIdentify.Click += new EventHandler(this.btnIdentify_Click);
             // 
             // label5
             // 
@@ -234,9 +234,9 @@ namespace DLLsSampleCSharp
             this.Controls.Add(this.label5);
             this.Controls.Add(this.picDisplay);
             this.Controls.Add(this.groupBoxInfo);
+            this.Controls.Add(this.btnLoadTemplates);
+            this.Controls.Add(this.btnEnroll);
             this.Controls.Add(this.btnIdentify);
-            this.Controls.Add(this.btnDocMa);
-            this.Controls.Add(this.btnEnroll_vein);
             this.Controls.Add(this.groupBox1);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.Icon = ((Icon)(resources.GetObject("$this.Icon")));
@@ -318,7 +318,7 @@ namespace DLLsSampleCSharp
             FpeWrapper.FpInitialize();
         }
 
-        private void btnEnroll_vein_Click(object sender, EventArgs e)
+        private void btnIdentify_Click(object sender, EventArgs e)
         {
             IdiResultTypes idiResult;
             if (this.idiContext == 0)
@@ -342,8 +342,8 @@ namespace DLLsSampleCSharp
                     this.Log("IdiSetCaptureEventHandler Result = " + this.strGetIdiResultString(idiResult));
                     idiResult = IdiWrapper.StartIdentify(this.idiContext, this.cmbSensors.Text);
                     this.Log("IdiWrapperX.StartIdentify Result = " + this.strGetIdiResultString(idiResult));
-                    this.btnEnroll_vein.Enabled = false;
                     this.btnIdentify.Enabled = false;
+                    this.btnLoadTemplates.Enabled = false;
                     this.Log("========================================");
                 }
             }
@@ -354,7 +354,7 @@ namespace DLLsSampleCSharp
             this.input_id = int.Parse(mama);
         }
 
-        private void btnDocMa_Click(object sender, EventArgs e)
+        private void btnEnroll_Click(object sender, EventArgs e)
         {
             IdiResultTypes idiResult;
             FpeResultTypes fpeResult;
@@ -452,7 +452,7 @@ namespace DLLsSampleCSharp
             }
         }
 
-        private void btnIdentify_Click(object sender, EventArgs e)
+        private void btnLoadTemplates_Click(object sender, EventArgs e)
         {
             if (this.idiContext == 0)
             {

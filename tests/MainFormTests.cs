@@ -131,7 +131,7 @@ namespace DLLsSampleCSharp.Tests
         [Test]
         public void Job3_IdentifyShowsTheImageAndNoMatchThenTheMatchedEmployee()
         {
-            Click("btnEnroll_vein");
+            Click("btnIdentify");
             File.WriteAllBytes(this.finger, FingerImage(1));
             PumpUntil(() => Text("label5") != "");
             Assert.AreEqual("Chưa tìm thấy!", Text("label5"));
@@ -149,14 +149,14 @@ namespace DLLsSampleCSharp.Tests
         public void Job3_IdentifyOnASensorNotConnectedLogsTheError()
         {
             Find<ComboBox>(this.form, "cmbSensors").Text = "S9";
-            Click("btnEnroll_vein");
+            Click("btnIdentify");
             StringAssert.Contains("IdiSetPreviewFinger Result = Sai thông số", Text("LogTextBox"));
         }
 
         [Test]
         public void Job4_EnrollWithoutAFingerLogsTheFailure()
         {
-            Click("btnDocMa");
+            Click("btnEnroll");
             StringAssert.Contains("FpeWrapper.IDWFPBeginEnrollment Result = IDWORK_FP_RESULT_FAIL", Text("LogTextBox"));
         }
 
@@ -181,7 +181,7 @@ namespace DLLsSampleCSharp.Tests
         {
             File.WriteAllBytes(this.finger, FingerImage(3));
             OnPicker(picker => Choose(picker, "1002"));
-            Assert.Throws<SqlException>(() => Click("btnDocMa"));
+            Assert.Throws<SqlException>(() => Click("btnEnroll"));
             Assert.AreEqual(1002, this.form.input_id);
             Assert.AreEqual(0u, typeof(MainForm).GetField("fpDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.form));
         }
@@ -189,10 +189,10 @@ namespace DLLsSampleCSharp.Tests
         [Test]
         public void Job4_EnrollCancelledInThePickerSavesNothingAndIdentifiesAgain()
         {
-            Click("btnEnroll_vein");
+            Click("btnIdentify");
             File.WriteAllBytes(this.finger, FingerImage(3));
             OnPicker(picker => picker.Close());
-            Click("btnDocMa");
+            Click("btnEnroll");
             StringAssert.DoesNotContain("ID = ", Text("LogTextBox"));
             StringAssert.EndsWith("IdiWrapperX.StartIdentify Result = OK\r\n", Text("LogTextBox"));
         }
@@ -200,7 +200,7 @@ namespace DLLsSampleCSharp.Tests
         [Test]
         public void Job5_LoadTemplatesBeforeIdentifyingOpensAContextThenEndsInTheServersError()
         {
-            SqlException error = Assert.Throws<SqlException>(() => Click("btnIdentify"));
+            SqlException error = Assert.Throws<SqlException>(() => Click("btnLoadTemplates"));
             StringAssert.Contains("syntax error", error.Message);
             StringAssert.Contains("IdiInit Result = IDWIDI_RESULT_OK", Text("LogTextBox"));
         }
