@@ -349,9 +349,9 @@ namespace DLLsSampleCSharp
             }
         }
 
-        public void GetMonAn(string mama)
+        public void GetMaNhanVien(string maNhanVien)
         {
-            this.input_id = int.Parse(mama);
+            this.input_id = int.Parse(maNhanVien);
         }
 
         private void btnEnroll_Click(object sender, EventArgs e)
@@ -380,15 +380,15 @@ namespace DLLsSampleCSharp
                     else
                     {
                         this.Log("WAITING......");
-                        byte[] array = new byte[FpeWrapper.FpGetMaxTemplateSize()];
+                        byte[] template = new byte[FpeWrapper.FpGetMaxTemplateSize()];
                         for (int i = 0; i < FpeWrapper.FpGetMaxTemplateSize(); i++)
                         {
-                            array[i] = 0;
+                            template[i] = 0;
                         }
                         uint templateSize = 0;
                         int qualityScore = 0;
                         int fingerIndex = 0;
-                        fpeResult = FpeWrapper.FpGetEnrolledTemplate(this.fpDevice, fingerIndex, array, FpeWrapper.FpGetMaxTemplateSize(), ref templateSize, ref qualityScore);
+                        fpeResult = FpeWrapper.FpGetEnrolledTemplate(this.fpDevice, fingerIndex, template, FpeWrapper.FpGetMaxTemplateSize(), ref templateSize, ref qualityScore);
                         if (fpeResult != FpeResultTypes.IDWFPE_RESULT_OK)
                         {
                             this.Log("FpeWrapper.IDWFPGetEnrolledTemplate Result = " + this.strGetFpeResultString(fpeResult));
@@ -398,9 +398,9 @@ namespace DLLsSampleCSharp
                             bool chosen = false;
                             try
                             {
-                                frmlaydulieunhanvien aa = new frmlaydulieunhanvien();
-                                aa.GetData = new frmlaydulieunhanvien.GetString(this.GetMonAn);
-                                chosen = aa.ShowDialog() == DialogResult.OK;
+                                frmlaydulieunhanvien frmChonNhanVien = new frmlaydulieunhanvien();
+                                frmChonNhanVien.GetData = new frmlaydulieunhanvien.GetString(this.GetMaNhanVien);
+                                chosen = frmChonNhanVien.ShowDialog() == DialogResult.OK;
                             }
                             catch (Exception exc)
                             {
@@ -414,12 +414,12 @@ namespace DLLsSampleCSharp
                                 da.SelectCommand = new SqlCommand(".gwfwgo5q092r8K7061!ahabGDrp!;3", this.connect);
                                 da.Fill(dataset);
                                 DataRow dataRow = dataset.Tables[0].NewRow();
-                                string str2 = "";
+                                string fingerDataHex = "";
                                 byte[] fingerData = new byte[templateSize];
                                 for (int i = 0; i < templateSize; i++)
                                 {
-                                    fingerData[i] = array[i];
-                                    str2 = str2 + fingerData[i].ToString("X02");
+                                    fingerData[i] = template[i];
+                                    fingerDataHex = fingerDataHex + fingerData[i].ToString("X02");
                                 }
                                 this.FillFingerRow(this.input_id, fingerIndex, qualityScore, fingerData, dataRow);
                                 dataset.Tables[0].Rows.Add(dataRow);
@@ -433,7 +433,7 @@ namespace DLLsSampleCSharp
                                 this.Log("ID = " + info.Tag.ToString());
                                 this.Log("QualityScore = " + info.IndexingValue.ToString());
                                 this.Log("FingerCount = " + templateSize.ToString());
-                                this.Log("Finger Data = " + str2);
+                                this.Log("Finger Data = " + fingerDataHex);
                             }
                         }
                     }
