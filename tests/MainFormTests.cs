@@ -108,7 +108,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job1_StartListsSensorsAndFillsTheFirstOnesEmployee()
+        public void StartListsSensorsAndFillsTheFirstOnesEmployee()
         {
             ComboBox sensors = Find<ComboBox>(this.form, "cmbSensors");
             CollectionAssert.AreEqual(new[] { "S1", "S2" }, sensors.Items);
@@ -118,7 +118,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job2_LookUpFillsAKnownCodeAndEmptiesAnUnknownOne()
+        public void LookUpFillsAKnownCodeAndEmptiesAnUnknownOne()
         {
             Find<ComboBox>(this.form, "cmbSensors").Text = "NV02";
             Assert.AreEqual("Trần Thị Bình", Text("txtlastname_vein"));
@@ -129,7 +129,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job3_IdentifyShowsTheImageAndNoMatchThenTheMatchedEmployee()
+        public void IdentifyShowsTheImageAndNoMatchThenTheMatchedEmployee()
         {
             Click("btnIdentify");
             File.WriteAllBytes(this.finger, FingerImage(1));
@@ -146,7 +146,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job3_IdentifyOnASensorNotConnectedLogsTheError()
+        public void IdentifyOnASensorNotConnectedLogsTheError()
         {
             Find<ComboBox>(this.form, "cmbSensors").Text = "S9";
             Click("btnIdentify");
@@ -154,7 +154,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job4_EnrollWithoutAFingerLogsTheFailure()
+        public void EnrollWithoutAFingerLogsTheFailure()
         {
             Click("btnEnroll");
             StringAssert.Contains("FpeWrapper.IDWFPBeginEnrollment Result = IDWORK_FP_RESULT_FAIL", Text("LogTextBox"));
@@ -177,7 +177,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job4_EnrollPicksTheEmployeeThenTheHiddenSaveFails()
+        public void EnrollPicksTheEmployeeThenTheHiddenSaveFails()
         {
             File.WriteAllBytes(this.finger, FingerImage(3));
             OnPicker(picker => Choose(picker, "1002"));
@@ -187,7 +187,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job4_EnrollCancelledInThePickerSavesNothingAndIdentifiesAgain()
+        public void EnrollCancelledInThePickerSavesNothingAndIdentifiesAgain()
         {
             Click("btnIdentify");
             File.WriteAllBytes(this.finger, FingerImage(3));
@@ -198,7 +198,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job5_LoadTemplatesBeforeIdentifyingOpensAContextThenEndsInTheServersError()
+        public void LoadTemplatesBeforeIdentifyingOpensAContextThenEndsInTheServersError()
         {
             SqlException error = Assert.Throws<SqlException>(() => Click("btnLoadTemplates"));
             StringAssert.Contains("syntax error", error.Message);
@@ -206,7 +206,7 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job6_PickerListsTheEmployeesAndHandsBackTheChosenCode()
+        public void PickerListsTheEmployeesAndHandsBackTheChosenCode()
         {
             string chosen = null;
             frmlaydulieunhanvien picker = new frmlaydulieunhanvien();
@@ -220,12 +220,13 @@ namespace DLLsSampleCSharp.Tests
         }
 
         [Test]
-        public void Job7_ClosingTheWindowReleasesTheDevices()
+        public void ClosingTheWindowReleasesTheDevices()
         {
             this.form.Close();
             uint handle = 0;
             Assert.AreEqual(FpeResultTypes.IDWFPE_RESULT_NONE_OPENED, FpeWrapper.FpOpenDevice(ref handle));
             Assert.AreEqual(IdiResultTypes.IDWIDI_RESULT_NONE_OPENED, IdiWrapper.IdiInit(ref handle));
+            Application.DoEvents(); // takes the quit that Application.Exit posts, which would end the next test's dialog
         }
     }
 }
